@@ -1,0 +1,13 @@
+using Rhino;
+
+namespace IxreVia.Pillbug;
+
+public sealed class PillbugPlugin : Rhino.PlugIns.PlugIn
+{
+    public PillbugPlugin()
+    {
+        Instance = this;
+    }
+
+    public static PillbugPlugin? Instance { get; private set; }
+}
