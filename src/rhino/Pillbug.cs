@@ -319,7 +319,7 @@ public static class Layers
     /// <summary>Returns the layer's index, creating the full path (with optional leaf
     /// color) if absent. Walks the path segment-by-segment so every existing ancestor
     /// is reused and each new node finds its parent id correctly.</summary>
-    public static int EnsureLayerExists(RhinoDoc doc, string fullPath, System.Drawing.Color? color)
+    public static int EnsureLayerExists(RhinoDoc doc, string fullPath, System.Drawing.Color? color = null)
     {
         int found = doc.Layers.FindByFullPath(fullPath, -1);
         if (found >= 0)

@@ -25,4 +25,7 @@ namespace System.Runtime.CompilerServices {
     public string FeatureName { get; }
     public bool   IsOptional  { get; set; }
   }
+
+  internal static class IsExternalInit {
+  }
 }

@@ -124,6 +124,19 @@ public static class FaceClassification
                         dq.Enqueue(p);
                     }
                 }
+                foreach (var ei in brep.Faces[fi].AdjacentEdges()) {
+                    foreach (var nf in brep.Edges[ei].AdjacentFaces()) {
+                        if (nf == fi || !sheetFaces.Contains(nf))
+                            continue;
+                        if (color.TryGetValue(nf, out var nc)) {
+                            if (nc != color[fi])
+                                Logging.Dbg($"warning: conflict coloring face {fi} and {nf} (sides {color[fi]} and {nc})");
+                        } else {
+                            color[nf] = color[fi];
+                            dq.Enqueue(nf);
+                        }
+                    }
+                }
             }
         }
 

@@ -89,7 +89,7 @@ public static class UnfoldTo2d
         }
         else
         {
-            double thicknessDefault = Thickness.DetectThickness(brep, partIndex);
+            double? thicknessDefault = Thickness.DetectThickness(brep, partIndex);
             thickness = Thickness.PromptThickness(thicknessDefault);
             if (thickness == null)
                 return; // user cancelled
@@ -155,15 +155,15 @@ public static class UnfoldTo2d
 
         // Try building NAS from both sides -- the side that survives has a better offset+fillet,
         // so the NAS from that side produces better bend lines.
-        Brep? nasFromSideA = NeutralAxis.Construct(split.RefSide, (double)thickness, brep, split.OtherSide, fc.Partners, forceSinglePatch: true);
-        Brep? nasFromSideB = NeutralAxis.Construct(split.OtherSide, (double)thickness, brep, split.RefSide, fc.Partners, forceSinglePatch: true);
+        Brep? nasFromSideA = NeutralAxis.Construct(split.RefSide, (double)thickness, brep, split.OtherSide, fc.Partners, quiet: true);
+        Brep? nasFromSideB = NeutralAxis.Construct(split.OtherSide, (double)thickness, brep, split.RefSide, fc.Partners, quiet: true);
         int facesA = nasFromSideA?.Faces.Count ?? 0;
         int facesB = nasFromSideB?.Faces.Count ?? 0;
 
         // Use whichever side produced more NAS faces (better mitering), or fall back to refSide
         Brep joinSheet = facesA >= facesB ? split.RefSide : split.OtherSide;
         Brep otherSheet = facesA >= facesB ? split.OtherSide : split.RefSide;
-        Brep? nas = NeutralAxis.Construct(joinSheet, (double)thickness, brep, otherSheet, fc.Partners, forceSinglePatch: false);
+        Brep? nas = NeutralAxis.Construct(joinSheet, (double)thickness, brep, otherSheet, fc.Partners, quiet: false);
         if (nas == null)
         {
             Logging.Dbg("error: NAS construction failed");
