@@ -5,7 +5,7 @@ using System.Linq;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry {
-    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
+    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2 }
     public enum PointFaceRelation { NotOnFace = 0, Interior = 1, Boundary = 2 }
 
     // A set of planar faces. Each face keeps its plane and its rings of 3D points (outer first, counter-clockwise
@@ -17,7 +17,6 @@ namespace Rhino.Geometry {
         internal readonly List<BrepEdge> edges = new List<BrepEdge>();
         internal double tol = 0.001;
 
-        public Brep() { }
         public BrepFaceList Faces => new BrepFaceList(faces);
         public BrepEdgeList Edges => new BrepEdgeList(edges);
         // Closed: every edge is used by exactly two trims.
@@ -222,7 +221,7 @@ namespace Rhino.Geometry {
 
         internal void Flip() { plane = new Plane(plane.Origin, plane.YAxis, plane.XAxis); foreach (var r in rings) r.Reverse(); }
 
-        public Brep Brep { get; internal set; }
+        internal Brep Brep;
         public int FaceIndex { get; internal set; }
         public BrepLoopList Loops => new BrepLoopList(loops);
         public BrepLoop OuterLoop => loops.Count > 0 ? loops[0] : null;
@@ -297,7 +296,7 @@ namespace Rhino.Geometry {
 
     public partial class BrepLoop {
         internal readonly List<BrepTrim> trims = new List<BrepTrim>();
-        public BrepFace Face { get; internal set; }
+        internal BrepFace Face;
         public BrepLoopType LoopType { get; internal set; }
         public BrepTrimList Trims => new BrepTrimList(trims);
         // The loop as a closed polyline, in the loop's direction.
@@ -309,8 +308,7 @@ namespace Rhino.Geometry {
 
     public partial class BrepTrim {
         internal bool reversed;   // runs from the edge's end to its start
-        public BrepLoop Loop { get; internal set; }
-        public BrepFace Face => Loop.Face;
+        internal BrepLoop Loop;
         public BrepEdge Edge { get; internal set; }
     }
 
@@ -319,9 +317,8 @@ namespace Rhino.Geometry {
         internal readonly List<BrepTrim> trims = new List<BrepTrim>();
         internal int start;
         internal BrepEdge(Point3d from, Point3d to) : base(new[] { from, to }) { }
-        public Brep Brep { get; internal set; }
-        public int EdgeIndex { get; internal set; }
-        public int TrimCount => trims.Count;
+        internal Brep Brep;
+        internal int EdgeIndex;
         public int[] AdjacentFaces() => trims.Select(t => t.Loop.Face.FaceIndex).Distinct().ToArray();
     }
 }

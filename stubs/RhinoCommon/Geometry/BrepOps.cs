@@ -84,7 +84,7 @@ namespace Rhino.Geometry {
             foreach (var f in faces) f.tag = 0;
             foreach (var f in otherBrep.faces) { var c = f.Copy(); c.tag = 1; faces.Add(c); }
             Rebuild();
-            bool joined = edges.Any(e => e.trims.Select(t => t.Face.tag).Distinct().Count() > 1);
+            bool joined = edges.Any(e => e.trims.Select(t => t.Loop.Face.tag).Distinct().Count() > 1);
             OrientFaces();
             return joined;
         }
@@ -108,7 +108,8 @@ namespace Rhino.Geometry {
                 if (ids.Count == 1) { result.Add(faces[ids[0]]); continue; }
                 var frame = faces[ids[0]].plane;
                 var paths = Clipping.ToPaths(ids.SelectMany(i => faces[i].rings), frame);
-                var merged = Clipping.Regions(ClipType.Union, paths, null).Select(r => BrepFace.FromPaths(frame, r.Outer, r.Holes)).Where(f => f != null).ToList();
+                var orig = ids.SelectMany(i => faces[i].rings).SelectMany(r => r).ToList();
+                var merged = Clipping.Regions(ClipType.Union, paths, null).Select(r => BrepFace.FromPaths(frame, r.Outer, r.Holes, orig)).Where(f => f != null).ToList();
                 if (merged.Count == 0) { result.AddRange(ids.Select(i => faces[i])); continue; }
                 result.AddRange(merged); any = true;
             }
@@ -122,7 +123,8 @@ namespace Rhino.Geometry {
 
         // The part behind the plane (opposite its normal), one brep per connected piece; empty where the plane does
         // not cut.
-        public Brep[] Trim(Plane cutter, double tolerance) {
+        public Brep[] Trim(Plane cutter, double intersectionTolerance) {
+            double tolerance = intersectionTolerance;
             var n = cutter.ZAxis; double Dist(Point3d p) => (p - cutter.Origin) * n;
             var d = faces.SelectMany(f => f.rings[0]).Select(Dist).ToList();
             if (d.Count == 0 || d.Max() <= tolerance || d.Min() >= -tolerance) return new Brep[0];
@@ -139,10 +141,12 @@ namespace Rhino.Geometry {
     public partial class BrepFace {
         internal int tag;
 
-        internal static BrepFace FromPaths(Plane frame, PathD outer, IEnumerable<PathD> holes) {
+        // Face from Clipper output; points within Clipper's rounding of an original vertex are put back on it.
+        internal static BrepFace FromPaths(Plane frame, PathD outer, IEnumerable<PathD> holes, List<Point3d> originals) {
             var o = Clipping.ToLoop(outer, frame); if (o.Count < 4) return null;
             var rings = new[] { o }.Concat(holes.Select(h => Clipping.ToLoop(h, frame)).Where(l => l.Count >= 4));
-            return new BrepFace(frame, rings.Select(l => l.Take(l.Count - 1).ToList()).ToList());
+            Point3d Snap(Point3d p) { foreach (var q in originals) if (q.DistanceTo(p) < 1e-5) return q; return p; }
+            return new BrepFace(frame, rings.Select(l => l.Take(l.Count - 1).Select(Snap).ToList()).ToList());
         }
 
         // Regions of (this face op clip) in the face's plane, narrow slivers (width under tolerance/2) dropped.
@@ -152,7 +156,7 @@ namespace Rhino.Geometry {
                 double a = Math.Abs(Clipper.Area(outer)) - holes.Sum(h => Math.Abs(Clipper.Area(h)));
                 double per = Perimeter(outer) + holes.Sum(Perimeter);
                 if (per <= 0 || 2 * a / per < tolerance / 2) continue;
-                var f = FromPaths(plane, outer, holes); if (f != null) res.Add(f);
+                var f = FromPaths(plane, outer, holes, rings.SelectMany(r => r).ToList()); if (f != null) res.Add(f);
             }
             return res;
         }
