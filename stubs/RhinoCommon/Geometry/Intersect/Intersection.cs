@@ -1,6 +1,5 @@
 // Part of the stand-in for Rhino (RhinoCommon): plane/plane and polyline curve/curve intersections.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -13,19 +12,14 @@ namespace Rhino.Geometry.Intersect {
         public Point3d PointA { get; internal set; }
         public Point3d PointB { get; internal set; }
         // Overlap ends (for a point event: the same as PointA/PointB and the parameters).
-        public Point3d PointA2 { get; internal set; }
-        public Point3d PointB2 { get; internal set; }
-        public Interval OverlapA { get; internal set; }
-        public Interval OverlapB { get; internal set; }
+        internal Point3d PointA2 { get; set; }
+        internal Point3d PointB2 { get; set; }
+        internal Interval OverlapA { get; set; }
+        internal Interval OverlapB { get; set; }
     }
 
-    public partial class CurveIntersections : IEnumerable<IntersectionEvent> {
-        readonly List<IntersectionEvent> events;
-        internal CurveIntersections(List<IntersectionEvent> events) { this.events = events; }
-        public int Count => events.Count;
-        public IntersectionEvent this[int index] => events[index];
-        public IEnumerator<IntersectionEvent> GetEnumerator() => events.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => events.GetEnumerator();
+    public partial class CurveIntersections : Collections.ReadOnlyItems<IntersectionEvent> {
+        internal CurveIntersections(List<IntersectionEvent> events) : base(events) { }
     }
 
     public static partial class Intersection {
