@@ -5,7 +5,7 @@ using System.Linq;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry {
-    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2 }
+    public enum BrepLoopType { Outer = 1, Inner = 2 }
     public enum PointFaceRelation { NotOnFace = 0, Interior = 1, Boundary = 2 }
 
     // A set of planar faces. Each face keeps its plane and its rings of 3D points (outer first, counter-clockwise

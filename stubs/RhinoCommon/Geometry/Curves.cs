@@ -7,19 +7,18 @@ namespace Rhino.Geometry {
     public abstract partial class GeometryBase {
         public abstract bool Transform(Transform xform);
         public bool Translate(double x, double y, double z) => Transform(Rhino.Geometry.Transform.Translation(new Vector3d(x, y, z)));
-        public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
         public abstract BoundingBox GetBoundingBox(bool accurate);
     }
 
     public enum PointContainment { Unset, Inside, Outside, Coincident }
-    public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
-    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
+    public enum CurveSimplifyOptions { All = 63 }
+    public enum CurveOffsetCornerStyle { Sharp = 1 }
 
     // A polyline underneath: Points are the vertices (a closed curve repeats its first point at the end);
     // the domain is [0, segment count] and parameter t lies on segment floor(t).
     public abstract partial class Curve : GeometryBase {
         internal List<Point3d> Points;
-        protected Curve(IEnumerable<Point3d> points) { Points = new List<Point3d>(points); }
+        internal Curve(IEnumerable<Point3d> points) { Points = new List<Point3d>(points); }
 
         public virtual Curve DuplicateCurve() => Points.Count == 2 ? new LineCurve(Points[0], Points[1]) : (Curve)new PolylineCurve(Points);
         public override bool Transform(Transform xform) {
@@ -224,27 +223,19 @@ namespace Rhino.Geometry {
     public partial class LineCurve : Curve {
         public LineCurve(Line line) : base(new[] { line.From, line.To }) { }
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
-        public Line Line => new Line(PointAtStart, PointAtEnd);
     }
 
     public partial class PolylineCurve : Curve {
         public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
-        public int PointCount => Points.Count;
-        public Point3d Point(int index) => Points[index];
     }
 
     public partial class Polyline : Rhino.Collections.Point3dList {
-        public Polyline() { }
-        public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
-        public bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) < 1e-9;
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        internal Polyline(IEnumerable<Point3d> collection) : base(collection) { }
     }
 }
 
 namespace Rhino.Collections {
     public partial class Point3dList : List<Rhino.Geometry.Point3d> {
-        public Point3dList() { }
-        public Point3dList(IEnumerable<Rhino.Geometry.Point3d> collection) : base(collection) { }
-        public Point3dList(int initialCapacity) : base(initialCapacity) { }
+        internal Point3dList(IEnumerable<Rhino.Geometry.Point3d> collection) : base(collection) { }
     }
 }

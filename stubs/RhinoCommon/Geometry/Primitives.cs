@@ -13,13 +13,11 @@ namespace Rhino.Geometry {
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d p, Point3d q) => new Vector3d(p.X - q.X, p.Y - q.Y, p.Z - q.Z);
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public partial struct Point2d {
         public double X, Y;
         public Point2d(double x, double y) { X = x; Y = y; }
-        public override string ToString() => $"{X},{Y}";
     }
 
     public partial struct Vector3d {
@@ -44,12 +42,12 @@ namespace Rhino.Geometry {
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
         public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public partial struct Plane {
         public Point3d Origin;
-        public Vector3d XAxis, YAxis, ZAxis;
+        public Vector3d XAxis, YAxis;
+        internal Vector3d ZAxis;
         public Vector3d Normal => ZAxis;
         // Orthonormalises: X unitised, Y made perpendicular to X, Normal = X x Y.
         public Plane(Point3d origin, Vector3d xAxis, Vector3d yAxis) {
@@ -68,26 +66,21 @@ namespace Rhino.Geometry {
         }
         public Plane(Plane other) { this = other; }
         public static Plane WorldXY => new Plane(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
-        public Point3d PointAt(double u, double v) => Origin + u * XAxis + v * YAxis;
+        internal Point3d PointAt(double u, double v) => Origin + u * XAxis + v * YAxis;
         public Point3d ClosestPoint(Point3d p) => p - ((p - Origin) * ZAxis) * ZAxis;
-        public bool ClosestParameter(Point3d p, out double u, out double v) {
-            var d = p - Origin; u = d * XAxis; v = d * YAxis; return true;
-        }
-        public override string ToString() => $"O({Origin}) N({ZAxis})";
     }
 
     public partial struct Transform {
         // Row-major 4x4 (row r, column c); points are column vectors.
-        public double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
+        double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
         double[,] ToArray() => new[,] { { M00, M01, M02, M03 }, { M10, M11, M12, M13 }, { M20, M21, M22, M23 }, { M30, M31, M32, M33 } };
         static Transform FromArray(double[,] a) => new Transform {
             M00 = a[0, 0], M01 = a[0, 1], M02 = a[0, 2], M03 = a[0, 3], M10 = a[1, 0], M11 = a[1, 1], M12 = a[1, 2], M13 = a[1, 3],
             M20 = a[2, 0], M21 = a[2, 1], M22 = a[2, 2], M23 = a[2, 3], M30 = a[3, 0], M31 = a[3, 1], M32 = a[3, 2], M33 = a[3, 3] };
-        public double this[int row, int column] {
-            get => ToArray()[row, column];
+        double this[int row, int column] {
             set { var a = ToArray(); a[row, column] = value; this = FromArray(a); }
         }
-        public Transform(double diagonal) : this() { M00 = M11 = M22 = M33 = diagonal; }
+        Transform(double diagonal) : this() { M00 = M11 = M22 = M33 = diagonal; }
         public static Transform Identity => new Transform(1);
         public static Transform Translation(Vector3d v) {
             var t = Identity; t.M03 = v.X; t.M13 = v.Y; t.M23 = v.Z; return t;
@@ -153,7 +146,7 @@ namespace Rhino.Geometry {
             var d = Direction; double l2 = d * d;
             return l2 <= 0 ? 0 : ((p - From) * d) / l2;
         }
-        public Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment) {
+        internal Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment) {
             double t = ClosestParameter(p);
             if (limitToFiniteSegment) t = Math.Max(0, Math.Min(1, t));
             return PointAt(t);
@@ -162,14 +155,13 @@ namespace Rhino.Geometry {
 
     public partial struct Interval {
         public double T0, T1;
-        public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
+        internal Interval(double t0, double t1) { T0 = t0; T1 = t1; }
         public double Mid => (T0 + T1) / 2;
-        public double Length => T1 - T0;
     }
 
     public partial struct BoundingBox {
         public Point3d Min, Max;
-        public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
+        BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
         public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public void Union(BoundingBox other) {
@@ -178,7 +170,7 @@ namespace Rhino.Geometry {
             Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
             Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
         }
-        public void Union(Point3d p) => Union(new BoundingBox(p, p));
+        internal void Union(Point3d p) => Union(new BoundingBox(p, p));
         public void Inflate(double amount) {
             if (!IsValid) return;
             var d = new Vector3d(amount, amount, amount); Min -= d; Max += d;

@@ -26,7 +26,7 @@ namespace Rhino {
 
     /// <summary>An in-memory document: objects, layers (with "Default" at index 0), groups, no views to draw.</summary>
     public partial class RhinoDoc {
-        public static RhinoDoc ActiveDoc { get; set; }
+        public static RhinoDoc ActiveDoc { get; private set; }
 
         /// <summary>Makes a new empty document (the template is not read) and makes it the active one.</summary>
         public static RhinoDoc Create(string modelTemplateFileName) {
@@ -44,9 +44,9 @@ namespace Rhino {
         }
 
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Inches;
-        public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelRelativeTolerance { get; set; } = 0.01;
-        public double ModelAngleToleranceDegrees { get; set; } = 1.0;
+        public double ModelAbsoluteTolerance { get; } = 0.001;
+        public double ModelRelativeTolerance { get; } = 0.01;
+        public double ModelAngleToleranceDegrees { get; } = 1.0;
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public GroupTable Groups { get; }
@@ -87,7 +87,7 @@ namespace Rhino {
 
 namespace Rhino.Commands {
     public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Scripted = 1 }
 
     /// <summary>A command; RhinoApp.RunScript knows it by EnglishName once it has been created.</summary>
     public abstract partial class Command {

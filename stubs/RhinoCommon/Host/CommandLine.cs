@@ -10,7 +10,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace Rhino.Input {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 7, Object = 12, String = 13 }
+    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Point = 7, Object = 12 }
 
     /// <summary>The command line: a prompt printed like Rhino's, answered by the next line of standard input.</summary>
     internal static class CommandLineReader {
@@ -47,8 +47,8 @@ namespace Rhino.Input {
 namespace Rhino.Input.Custom {
     /// <summary>What the getters share: the prompt and the outcome.</summary>
     public abstract partial class GetBaseClass {
-        protected string Prompt = "";
-        protected GetResult Outcome = GetResult.NoResult;
+        internal string Prompt = "";
+        internal GetResult Outcome = GetResult.NoResult;
 
         public void SetCommandPrompt(string prompt) { Prompt = prompt ?? ""; }
 
@@ -61,7 +61,7 @@ namespace Rhino.Input.Custom {
     public partial class CommandLineOption {
         internal CommandLineOption(string englishName, int index) { EnglishName = englishName; Index = index; }
         public string EnglishName { get; }
-        public int Index { get; }
+        int Index { get; }
     }
 
     /// <summary>Asks for one of a set of options ("Debug output &lt;off&gt; ( off clipboard file ):"). A unique beginning

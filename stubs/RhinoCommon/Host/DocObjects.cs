@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace Rhino.DocObjects {
     /// <summary>Object kinds (Rhino's bit values); used as a filter too.</summary>
     [Flags]
-    public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, AnyObject = 0xFFFFFFFF }
+    public enum ObjectType : uint { None = 0, Curve = 4, Surface = 8, Brep = 0x10 }
 
     /// <summary>A document object: geometry plus attributes, known by its id.</summary>
     public partial class RhinoObject {
@@ -49,7 +49,7 @@ namespace Rhino.DocObjects {
         /// <summary>The indices of the groups the object belongs to, or null when none.</summary>
         public int[] GetGroupList() => groups.Count == 0 ? null : groups.ToArray();
 
-        public void AddToGroup(int groupIndex) { if (groupIndex >= 0 && !groups.Contains(groupIndex)) groups.Add(groupIndex); }
+        internal void AddToGroup(int groupIndex) { if (groupIndex >= 0 && !groups.Contains(groupIndex)) groups.Add(groupIndex); }
 
         public ObjectAttributes Duplicate() {
             var copy = (ObjectAttributes)MemberwiseClone();
@@ -66,7 +66,7 @@ namespace Rhino.DocObjects {
         public string Name { get; set; }
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
-        public Guid Id { get; set; }
+        public Guid Id { get; internal set; }
         /// <summary>The position in the document's layer table; -1 until added.</summary>
         public int Index { get; internal set; } = -1;
 
@@ -109,7 +109,6 @@ namespace Rhino.DocObjects.Tables {
 
         internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count => objects.Count;
         public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id);
 
         /// <summary>Adds a copy of the curve; an invalid layer index means the Default layer.</summary>
@@ -166,7 +165,7 @@ namespace Rhino.DocObjects.Tables {
 
         internal LayerTable() { }
 
-        public int Count => layers.Count;
+        internal int Count => layers.Count;
         public Layer this[int index] => layers[index];
 
         public int FindByFullPath(string layerPath, int notFoundReturnValue) {
@@ -199,7 +198,7 @@ namespace Rhino.DocObjects.Tables {
         readonly RhinoDoc doc;
         internal GroupTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count { get; private set; }
+        int Count { get; set; }
 
         /// <summary>Adds an empty group and returns its index.</summary>
         public int Add() => Count++;

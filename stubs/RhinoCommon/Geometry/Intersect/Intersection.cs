@@ -6,11 +6,10 @@ using System.Linq;
 namespace Rhino.Geometry.Intersect {
     public partial class IntersectionEvent {
         public bool IsPoint { get; internal set; }
-        public bool IsOverlap => !IsPoint;
         public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
+        internal double ParameterB { get; set; }
         public Point3d PointA { get; internal set; }
-        public Point3d PointB { get; internal set; }
+        internal Point3d PointB { get; set; }
         // Overlap ends (for a point event: the same as PointA/PointB and the parameters).
         internal Point3d PointA2 { get; set; }
         internal Point3d PointB2 { get; set; }
