@@ -17,6 +17,7 @@ public class UnfoldJobTests
 {
     const string Geo = "11 - 2D geo::Bracket::";
     const string Accept = "Bracket 4\n\noff\ninplace\n";
+    const string AcceptZed = "Zed 8\n\noff\ninplace\n";
 
     static bool IsDiamond(Curve c) => c.IsClosed && Math.Abs(c.GetLength() - 2.2361) < 1e-3;
 
@@ -35,7 +36,7 @@ public class UnfoldJobTests
         Assert.Equal(4.0, box.Max.Y - box.Min.Y, 4);
 
         doc = Open(Part("zed"));
-        Unfold("Zed 8\n\noff\ninplace\n");
+        Unfold(AcceptZed);
         box = Assert.Single(Curves(doc, "11 - 2D geo::Zed::Outside cut")).GetBoundingBox(true);
         Assert.Equal(6.875 - 2 * BendDeduction.Compute(90, 0.125), box.Max.X - box.Min.X, 4);
         Assert.Equal(2.5, box.Max.Y - box.Min.Y, 4);
@@ -64,7 +65,7 @@ public class UnfoldJobTests
         Assert.Equal(2, mark.Count(c => IsLine(c, 3.0)));   // a 4 in bend: a 3 in dash from each end
 
         doc = Open(Part("zed"));
-        Unfold("Zed 8\n\noff\ninplace\n");
+        Unfold(AcceptZed);
         mark = Curves(doc, "11 - 2D geo::Zed::Mark");
         Assert.Equal(4, mark.Count(IsDiamond));
         Assert.Equal(2, mark.Count(c => IsLine(c, 2.5)));   // 2.5 in bends: one line between the diamonds
@@ -74,7 +75,7 @@ public class UnfoldJobTests
     public void BendLabelsAreGroupedStencilTextAndSuspectWhereTheyDoNotFit()
     {
         var doc = Open(Part("zed"));
-        string printed = Unfold("Zed 8\n\noff\ninplace\n");
+        string printed = Unfold(AcceptZed);
         Assert.Contains("bend: 90.0 DN", printed);
         Assert.Contains("bend: 90.0 UP", printed);
         var labelGroups = LabelGroups(doc, "11 - 2D geo::Zed::Mark");
@@ -129,7 +130,7 @@ public class UnfoldJobTests
     public void BendCountIsWrittenAndTheThreeDCopyCarriesTheMetadata()
     {
         var doc = Open(Part("zed"));
-        Unfold("Zed 8\n\noff\ninplace\n");
+        Unfold(AcceptZed);
         var part = On(doc, "08 - Static parts::Fabricated::Zed").Single();
         Assert.Equal("2", part.Attributes.GetUserString("bends"));
         var copy = On(doc, "10 - Fab 3D::Plate::Zed").Single();
