@@ -40,6 +40,13 @@ public class UnfoldJobTests
         box = Assert.Single(Curves(doc, "11 - 2D geo::Zed::Outside cut")).GetBoundingBox(true);
         Assert.Equal(6.875 - 2 * BendDeduction.Compute(90, 0.125), box.Max.X - box.Min.X, 4);
         Assert.Equal(2.5, box.Max.Y - box.Min.Y, 4);
+
+        doc = Open(Part("vee"));                              // a 60° bend: its face normals are 120° apart
+        string printed = Unfold("Vee 6\n\noff\ninplace\n");
+        box = Assert.Single(Curves(doc, "11 - 2D geo::Vee::Outside cut")).GetBoundingBox(true);
+        Assert.Equal(2.891747 + 1.891747 - BendDeduction.Compute(60, 0.125), box.Max.X - box.Min.X, 4);
+        Assert.Contains("bend: 60.0 UP", printed);
+        Assert.DoesNotContain("angle from BFS", printed);    // the NAS edge angle agrees with the unrolled one
     }
 
     [Fact]
@@ -58,11 +65,11 @@ public class UnfoldJobTests
     [Fact]
     public void BendLinesHaveDiamondsAndDashes()
     {
-        var doc = Open(Part("bracket"));
+        var doc = Open(Scaled(Part("bracket"), 1, 2, 1));
         Unfold(Accept);
         var mark = Curves(doc, Geo + "Mark");
         Assert.Equal(2, mark.Count(IsDiamond));
-        Assert.Equal(2, mark.Count(c => IsLine(c, 3.0)));   // a 4 in bend: a 3 in dash from each end
+        Assert.Equal(2, mark.Count(c => IsLine(c, 3.0)));   // an 8 in bend: a 3 in dash from each end
 
         doc = Open(Part("zed"));
         Unfold(AcceptZed);

@@ -87,8 +87,7 @@ namespace IxreVia.Pillbug
 
                 if (!edgeAngles.ContainsKey(key))
                 {
-                    double absDot = Math.Abs(dot);
-                    double angleDeg = Math.Round(180.0 - Math.Acos(absDot) * 180.0 / Math.PI, 1);
+                    double angleDeg = Math.Round(180.0 - Math.Acos(dot) * 180.0 / Math.PI, 1);
                     edgeAngles[key] = angleDeg;
                 }
             }

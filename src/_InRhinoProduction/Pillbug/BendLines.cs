@@ -124,7 +124,7 @@ namespace IxreVia.Pillbug {
                 outCol.Add(MakeDiamond(s0, dir1, perp0));
                 outCol.Add(MakeDiamond(sn, dir2, perp0));
 
-                if (dist <= BendDashLength)
+                if (dist <= 2 * BendDashLength)
                 {
                     outCol.Add(new LineCurve(s0, sn));
                     nasEdgeBend.DashInnerPts.Add(sn);

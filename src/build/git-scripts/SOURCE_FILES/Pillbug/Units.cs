@@ -13,5 +13,5 @@ public static class Units
     /// <summary>
     /// Working tolerance: the doc's absolute tolerance, floored at 0.01 inch.
     /// </summary>
-    public static double WorkingTol(RhinoDoc doc) => Math.Max(doc.ModelAbsoluteTolerance, 0.01 * Inch);
+    public static double WorkingTol(RhinoDoc doc) => Math.Max(doc.ModelAbsoluteTolerance, 0.01 * RhinoMath.UnitScale(UnitSystem.Inches, doc.ModelUnitSystem));
 }
