@@ -43,9 +43,9 @@ static class Program {
             Console.WriteLine($"  [{doc.Layers[a.LayerIndex].FullPath}] \"{a.Name}\" {(obj.IsHidden ? "hidden" : "shown")}"
                 + $" group {(groups == null ? "-" : string.Join(",", groups))} user strings {user}");
             if (obj.Geometry is Curve c) {
-                c.TryGetPolyline(out Polyline pl);
-                Console.WriteLine($"    curve {(c.IsClosed ? "closed" : "open")}, length {c.GetLength():F4}, {pl.Count} points: "
-                    + string.Join(" ", pl.Select(Xyz)));
+                string points = c.TryGetPolyline(out Polyline pl) ? $"{pl.Count} points: " + string.Join(" ", pl.Select(Xyz))
+                    : $"not a polyline, from {Xyz(c.PointAtStart)} to {Xyz(c.PointAtEnd)}";
+                Console.WriteLine($"    curve {(c.IsClosed ? "closed" : "open")}, length {c.GetLength():F4}, {points}");
             } else if (obj.Geometry is Brep b) {
                 BoundingBox box = b.GetBoundingBox(true);
                 Console.WriteLine($"    brep {b.Faces.Count} faces, {(b.IsSolid ? "solid" : "open")}, bounding box {Xyz(box.Min)} to {Xyz(box.Max)}");
