@@ -1,5 +1,3 @@
-using Rhino;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace IxreVia.Pillbug {

@@ -1,6 +1,5 @@
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using System;
 using System.Collections.Generic;
 
 namespace IxreVia.Pillbug {

@@ -1,5 +1,4 @@
 using Rhino.Commands;
-using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -1,5 +1,3 @@
-using Rhino;
-
 namespace IxreVia.Pillbug;
 
 public sealed class PillbugPlugin : Rhino.PlugIns.PlugIn

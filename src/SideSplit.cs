@@ -1,17 +1,4 @@
-using System.Numerics;
-
-using Rhino;
-using Rhino.Collections;
-using Rhino.DocObjects;
-using Rhino.Commands;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.UI;
 using Rhino.Geometry;
-using Rhino.PlugIns;
-using Rhino.DocObjects.Tables;
-using Rhino.FileIO;
-using Rhino.Geometry.Intersect;
 
 namespace IxreVia.Pillbug
 {

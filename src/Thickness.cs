@@ -1,13 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Rhino.Commands;
-using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
 using Rhino.Input;
-using Rhino.Input.Custom;
 
 namespace IxreVia.Pillbug
 {
@@ -102,7 +98,7 @@ namespace IxreVia.Pillbug
         {
             double inchDoc = Units.Inch;
             var filtered = hits.Where(d => d > SensibleMinInches * inchDoc && d < SensibleMaxInches * inchDoc).ToList();
-            return filtered.Count == 0 ? (double?)null : filtered.Min();
+            return filtered.Count == 0 ? null : filtered.Min();
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
 
 namespace IxreVia.Pillbug
 {

@@ -1,6 +1,5 @@
 using Rhino.Geometry;
 using System.Collections.Generic;
-using System.Text.Json;
 
 namespace IxreVia.Pillbug {
     public sealed record UnrollResult(
