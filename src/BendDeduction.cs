@@ -25,14 +25,14 @@ namespace IxreVia.Pillbug {
       double K  = kFactor    ?? DefaultKFactor;
       double IR = insideRadius ?? DefaultInsideRadiusFactor * thickness;
 
-      double halfSupplement = (180.0 - includedAngleDeg) * System.Math.PI / 180.0;
-      if (halfSupplement < 1e-6) { return 0.0; } // zero bend — nothing to deduct
+      double bendRad = (180.0 - includedAngleDeg) * System.Math.PI / 180.0;
+      if (bendRad < 1e-6) { return 0.0; } // zero bend — nothing to deduct
 
-      double setbackHalf = 2.0 * (IR + thickness / 2.0)
-                         * System.Math.Tan(halfSupplement / 2.0);
-      double arcLen      = halfSupplement * (IR + K * thickness);
+      double twoSetbacks = 2.0 * (IR + thickness / 2.0)
+                         * System.Math.Tan(bendRad / 2.0);
+      double arcLen      = bendRad * (IR + K * thickness);
 
-      return setbackHalf - arcLen;
+      return twoSetbacks - arcLen;
     }
   }
 }

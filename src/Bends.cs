@@ -3,7 +3,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace IxreVia.Pillbug
 {
@@ -12,7 +11,7 @@ namespace IxreVia.Pillbug
     {
         public static List<BendInfo> Identify(Brep refSide)
         {
-            var bendCurves = new List<BendInfo>();
+            var bends = new List<BendInfo>();
 
             for (int i = 0; i < refSide.Edges.Count; i++)
             {
@@ -53,7 +52,7 @@ namespace IxreVia.Pillbug
                 Point3d midPt = curve3d.PointAt(midT);
                 Vector3d tangent = curve3d.TangentAt(midT);
 
-                bendCurves.Add(new BendInfo
+                bends.Add(new BendInfo
                 {
                     Curve3d = curve3d,
                     Angle = roundedAngle,
@@ -66,12 +65,12 @@ namespace IxreVia.Pillbug
                 });
             }
 
-            return bendCurves;
+            return bends;
         }
 
         public static void ProjectToNeutralAxis(IEnumerable<BendInfo> bendInfos, Brep nas)
         {
-            // 1. Index NAS faces up front instead of assuming sheet faces
+            // Index NAS faces up front instead of assuming sheet faces
             // live at 0..n-1. Chamfer faces interleave after each bend's
             // sheet face in the NAS Brep.
             RhinoDoc doc = RhinoDoc.ActiveDoc;

@@ -41,28 +41,28 @@ public static class FaceClassification
             int? fallbackJ = null;
             double? fallbackDot = null;
 
-            foreach (var sign in new[] { nOut, -nOut }) {
+            foreach (var dir in new[] { nOut, -nOut }) {
                 if (found)
                     break;
                 double scale = Units.Inch;
-                var p1 = p0 + sign * (0.001 * scale);
-                var p2 = p0 + sign * (2.0 * scale);
+                var p1 = p0 + dir * (0.001 * scale);
+                var p2 = p0 + dir * (2.0 * scale);
                 var rayCurve = new LineCurve(new Line(p1, p2));
 
                 for (int j = 0; j < brep.Faces.Count; j++) {
                     if (i == j)
                         continue;
-                    var otherTemplate = untrimmed[j];
-                    if (otherTemplate is null)
+                    var otherUntrimmed = untrimmed[j];
+                    if (otherUntrimmed is null)
                         continue;
-                    if (!Rhino.Geometry.Intersect.Intersection.CurveBrep(rayCurve, otherTemplate, tol, out _, out var intersections) ||
+                    if (!Rhino.Geometry.Intersect.Intersection.CurveBrep(rayCurve, otherUntrimmed, tol, out _, out var intersections) ||
                         intersections is null || intersections.Length == 0)
                         continue;
 
                     foreach (var pInt in intersections) {
                         double t = p0.DistanceTo(pInt);
                         if (Math.Abs(t - thickness) < tThickTol) {
-                            double? dot = faceData[j].Normal is Vector3d nJ ? nOut * nJ : (double?)null;
+                            double? dot = faceData[j].Normal is Vector3d nJ ? nOut * nJ : null;
                             if (dot is not null && Math.Abs(dot.Value) < 0.5) {
                                 if (fallbackT is null || Math.Abs(t - thickness) < Math.Abs(fallbackT.Value - thickness)) {
                                     fallbackT = t;
@@ -82,7 +82,7 @@ public static class FaceClassification
                         if (fallbackT is null || Math.Abs(t - thickness) < Math.Abs(fallbackT.Value - thickness)) {
                             fallbackT = t;
                             fallbackJ = j;
-                            double? fdot = faceData[j].Normal is Vector3d nJ ? nOut * nJ : (double?)null;
+                            double? fdot = faceData[j].Normal is Vector3d nJ ? nOut * nJ : null;
                             fallbackDot = fdot;
                         }
                     }
@@ -98,9 +98,9 @@ public static class FaceClassification
         }
 
         var sheetFaces = sheetSet.OrderBy(x => x).ToList();
-        var ribFaces = Enumerable.Range(0, brep.Faces.Count).Where(i => !sheetSet.Contains(i)).ToList();
+        var edgeFaces = Enumerable.Range(0, brep.Faces.Count).Where(i => !sheetSet.Contains(i)).ToList();
 
-        return new FaceClassificationResult(sheetFaces, ribFaces, partners);
+        return new FaceClassificationResult(sheetFaces, edgeFaces, partners);
     }
 
     public static SideSplit JoinSheetFaces(Brep brep, List<int> sheetFaces, Dictionary<int, int> partners, int pickedFaceIndex)

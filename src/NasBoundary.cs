@@ -47,13 +47,13 @@ public static class NasBoundary {
         if (crvOut == null || crvOut.Length == 0) return centerBoundary;
 
         // Project the face centroid onto the offset plane.
-        var faceBiter = face.DuplicateFace(false);
-        var jmpapCap = AreaMassProperties.Compute(faceBiter);
-        if (jmpapCap == null) return centerBoundary;
-        var cap = offsetPlane.ClosestPoint(jmpapCap.Centroid);
+        var faceBrep = face.DuplicateFace(false);
+        var faceAmp = AreaMassProperties.Compute(faceBrep);
+        if (faceAmp == null) return centerBoundary;
+        var cap = offsetPlane.ClosestPoint(faceAmp.Centroid);
 
         // Keep only contour pieces near the neutral-axis face region.
-        var faceBb = faceBiter.GetBoundingBox(true);
+        var faceBb = faceBrep.GetBoundingBox(true);
         faceBb.Inflate(offsetDist * 5);
         var nearby = crvOut.Where(c =>
             faceBb.Contains(c.PointAt((c.Domain.T0 + c.Domain.T1) / 2))
@@ -74,9 +74,9 @@ public static class NasBoundary {
                 if (regionCrv == null) {
                     regionCrv = jc;
                 } else {
-                    var jmpap_new = AreaMassProperties.Compute(jc);
-                    var jmpap_old = AreaMassProperties.Compute(regionCrv);
-                    if (jmpap_new != null && jmpap_old != null && jmpap_new.Area > jmpap_old.Area) {
+                    var newAmp = AreaMassProperties.Compute(jc);
+                    var oldAmp = AreaMassProperties.Compute(regionCrv);
+                    if (newAmp != null && oldAmp != null && newAmp.Area > oldAmp.Area) {
                         regionCrv = jc;
                     }
                 }
@@ -118,10 +118,10 @@ public static class NasBoundary {
                 double bestDist = double.PositiveInfinity;
                 foreach (var ci in facePlanes.Keys) {
                     if (ci == fi || skippedFaces.Contains(ci)) continue;
-                    var jmpap_face = AreaMassProperties.Compute(
+                    var candidateAmp = AreaMassProperties.Compute(
                         refSide.Faces[ci].DuplicateFace(false));
-                    if (jmpap_face != null) {
-                        var d = mid3d.DistanceTo(jmpap_face.Centroid);
+                    if (candidateAmp != null) {
+                        var d = mid3d.DistanceTo(candidateAmp.Centroid);
                         if (d < bestDist) { bestDist = d; nearest = ci; }
                     }
                 }
@@ -191,9 +191,9 @@ public static class NasBoundary {
                 double bestArea = 0;
                 for (int fi2 = 0; fi2 < split.Faces.Count; fi2++) {
                     var f = split.Faces[fi2].DuplicateFace(false);
-                    var jmpap_split = AreaMassProperties.Compute(f);
-                    if (jmpap_split != null && jmpap_split.Area > bestArea) {
-                        bestArea = jmpap_split.Area;
+                    var splitAmp = AreaMassProperties.Compute(f);
+                    if (splitAmp != null && splitAmp.Area > bestArea) {
+                        bestArea = splitAmp.Area;
                         bestPiece = f;
                     }
                 }

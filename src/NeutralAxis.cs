@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
 
 namespace IxreVia.Pillbug;
 
@@ -55,9 +53,9 @@ public static class NeutralAxis {
                     int nearest = -1;
                     double bestDist = double.PositiveInfinity;
                     for (int oi = 0; oi < originalBrep.Faces.Count; oi++) {
-                        var out_ = Normals.GetFaceOutwardNormal(originalBrep, oi);
-                        if (out_ == null) continue;
-                        var d = fProps.Centroid.DistanceTo(out_.Value.Centroid);
+                        var origNormal = Normals.GetFaceOutwardNormal(originalBrep, oi);
+                        if (origNormal == null) continue;
+                        var d = fProps.Centroid.DistanceTo(origNormal.Value.Centroid);
                         if (d < bestDist) { bestDist = d; nearest = oi; }
                     }
                     if (nearest >= 0
@@ -116,9 +114,9 @@ public static class NeutralAxis {
                 int nearest = -1;
                 double bestDist = double.PositiveInfinity;
                 for (int oi = 0; oi < originalBrep.Faces.Count; oi++) {
-                    var out_ = Normals.GetFaceOutwardNormal(originalBrep, oi);
-                    if (out_ == null) continue;
-                    var d = centroid.DistanceTo(out_.Value.Centroid);
+                    var origNormal = Normals.GetFaceOutwardNormal(originalBrep, oi);
+                    if (origNormal == null) continue;
+                    var d = centroid.DistanceTo(origNormal.Value.Centroid);
                     if (d < bestDist) { bestDist = d; nearest = oi; }
                 }
                 if (nearest >= 0 && bestDist < 1.0 * Units.Inch) {

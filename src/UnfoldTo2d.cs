@@ -25,7 +25,7 @@ public static class UnfoldTo2d
             return;
 
         Brep brep = picked.Brep;
-        int partIndex = picked.FaceIndex;
+        int faceIndex = picked.FaceIndex;
         Guid objId = picked.ObjectId;
 
         Rhino.DocObjects.RhinoObject? partObj = doc.Objects.FindId(objId);
@@ -37,7 +37,7 @@ public static class UnfoldTo2d
         Logging.Dbg($"  pillbug {PillbugVersion.Value}");
         Logging.Dbg($"  doc env: unit={doc.ModelUnitSystem}, abs_tol={doc.ModelAbsoluteTolerance:G}, rel_tol={doc.ModelRelativeTolerance:G}, angle_tol={doc.ModelAngleToleranceDegrees:F2}°");
         Logging.Dbg($"  part: {partName} [layer: {partLayerPath}]");
-        Logging.Dbg($"  {brep.Faces.Count} faces total, picked face: index {partIndex}");
+        Logging.Dbg($"  {brep.Faces.Count} faces total, picked face: index {faceIndex}");
 
         if (brep.Faces.Count < 4)
         {
@@ -48,17 +48,17 @@ public static class UnfoldTo2d
         double workingTol = Units.WorkingTol(doc);
         double planarTol = Math.Max(workingTol * 10, 0.01 * Units.Inch);
         int planarCount = 0;
-        bool picked_planar = false;
+        bool pickedPlanar = false;
         for (int fi = 0; fi < brep.Faces.Count; fi++)
         {
             if (brep.Faces[fi].TryGetPlane(out _, planarTol))
             {
                 planarCount++;
-                if (fi == partIndex)
-                    picked_planar = true;
+                if (fi == faceIndex)
+                    pickedPlanar = true;
             }
         }
-        if (!picked_planar)
+        if (!pickedPlanar)
         {
             Logging.Dbg("error: picked face is not planar -- pick a flat sheet face, not a curved or edge face");
             return;
@@ -70,7 +70,7 @@ public static class UnfoldTo2d
         }
         Logging.Dbg($"  validation: {planarCount}/{brep.Faces.Count} faces planar, picked face OK");
 
-        var normalResult = Normals.GetFaceOutwardNormal(brep, partIndex);
+        var normalResult = Normals.GetFaceOutwardNormal(brep, faceIndex);
         if (normalResult == null)
         {
             Logging.Dbg("error: could not compute face normal");
@@ -89,7 +89,7 @@ public static class UnfoldTo2d
         }
         else
         {
-            double? thicknessDefault = Thickness.DetectThickness(brep, partIndex);
+            double? thicknessDefault = Thickness.DetectThickness(brep, faceIndex);
             thickness = Thickness.PromptThickness(thicknessDefault);
             if (thickness == null)
                 return; // user cancelled
@@ -107,31 +107,31 @@ public static class UnfoldTo2d
         Logging.Dbg($"  {fc.SheetFaces.Count} sheet faces, {fc.EdgeFaces.Count} edge faces");
 
         HashSet<(int, int)> seen = new();
-        List<string> parts = new();
+        List<string> pairs = new();
         foreach (int fa in fc.Partners.Keys.OrderBy(p => p))
         {
-            int fb2 = fc.Partners[fa];
-            (int, int) key = fa < fb2 ? (fa, fb2) : (fb2, fa);
+            int fb = fc.Partners[fa];
+            (int, int) key = fa < fb ? (fa, fb) : (fb, fa);
             if (seen.Add(key))
-                parts.Add($"{key.Item1}↔{key.Item2}");
+                pairs.Add($"{key.Item1}↔{key.Item2}");
         }
-        Logging.Dbg("  partners: " + string.Join(", ", parts));
+        Logging.Dbg("  partners: " + string.Join(", ", pairs));
 
         // If the picked face has a partner, recompute its normal from the surface and orient it away from the
         // partner face's centroid.
-        if (fc.Partners.TryGetValue(partIndex, out int edgePartnerIdx))
+        if (fc.Partners.TryGetValue(faceIndex, out int partnerIdx))
         {
-            var correctedNormal = Normals.GetFaceOutwardNormal(brep, edgePartnerIdx);
-            if (correctedNormal != null)
+            var partnerNormal = Normals.GetFaceOutwardNormal(brep, partnerIdx);
+            if (partnerNormal != null)
             {
                 // Outward = pointing away from the partner face's centroid
-                Point3d sp = faceCentroid;  // faceCentroid is AreaMassProperties.Centroid which may not be on surface
-                Vector3d toSp = sp - correctedNormal.Value.Centroid;
-                BrepFace pickedFace = brep.Faces[partIndex];
+                // faceCentroid is AreaMassProperties.Centroid which may not be on surface
+                Vector3d toPicked = faceCentroid - partnerNormal.Value.Centroid;
+                BrepFace pickedFace = brep.Faces[faceIndex];
                 if (pickedFace.ClosestPoint(faceCentroid, out double su, out double sv))
                 {
                     Vector3d sn = pickedFace.NormalAt(su, sv);
-                    if (sn * toSp < 0)
+                    if (sn * toPicked < 0)
                         sn = -sn;
                     n = sn;
                     Logging.Dbg($"  picked_normal (partner-corrected): ({n.X:F4},{n.Y:F4},{n.Z:F4})");
@@ -145,7 +145,7 @@ public static class UnfoldTo2d
             return;
         }
 
-        SideSplit split = FaceClassification.JoinSheetFaces(brep, fc.SheetFaces, fc.Partners, partIndex);
+        SideSplit split = FaceClassification.JoinSheetFaces(brep, fc.SheetFaces, fc.Partners, faceIndex);
         if (split.RefSide == null || split.OtherSide == null)
         {
             Logging.Dbg("error: failed to join sheet faces into sides");
@@ -368,29 +368,29 @@ public static class UnfoldTo2d
             : $"10 - Fab 3D::Plate::{mirrored}";
         Layers.EnsureLayerExists(doc, fab3dPlateLayer);
         int fabIdx = doc.Layers.FindByFullPath(fab3dPlateLayer, -1);
-        var flatAttrs = new Rhino.DocObjects.ObjectAttributes { LayerIndex = fabIdx };
+        var copyAttrs = new Rhino.DocObjects.ObjectAttributes { LayerIndex = fabIdx };
 
         // Keep the part name so StmtLabeler's drawing tag matches.
         if (!string.IsNullOrEmpty(partName) && partName != "(unnamed)")
-            flatAttrs.Name = partName;
+            copyAttrs.Name = partName;
 
         // Mirror the thk/bends metadata onto the fab output so downstream tools see the same values.
         Rhino.DocObjects.RhinoObject? srcObjForAttrs = doc.Objects.FindId(objId);
         if (srcObjForAttrs != null)
         {
-            foreach (string key in new[] { "thk", "bends" })
+            foreach (string key in new[] { ThkAttribute.Key, BendsAttribute.Key })
             {
                 string? v = srcObjForAttrs.Attributes.GetUserString(key);
                 if (!string.IsNullOrWhiteSpace(v))
-                    flatAttrs.SetUserString(key, v);
+                    copyAttrs.SetUserString(key, v);
             }
         }
 
-        Guid flatGuid = doc.Objects.AddBrep(brep.DuplicateBrep(), flatAttrs);
-        if (flatGuid != Guid.Empty)
+        Guid copyGuid = doc.Objects.AddBrep(brep.DuplicateBrep(), copyAttrs);
+        if (copyGuid != Guid.Empty)
         {
-            allOutputGuids.Add(flatGuid);
-            Logging.Dbg($"  3D copy added to '{fab3dPlateLayer}' as '{flatAttrs.Name}'");
+            allOutputGuids.Add(copyGuid);
+            Logging.Dbg($"  3D copy added to '{fab3dPlateLayer}' as '{copyAttrs.Name}'");
         }
 
         // Apply placement: either move all output from the sheet plane to world origin or

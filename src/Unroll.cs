@@ -19,13 +19,12 @@ namespace IxreVia.Pillbug
         /// BFS rotation-based unroll of a folded sheet-metal part.
         /// </summary>
         public static UnrollResult ByRotation(
-            Brep neutralAxisBrep,
+            Brep naBrep,
             IReadOnlyList<InkCurve> inkCurves,
             double thickness,
             int pickedNaFace = 0)
         {
             double tol = Units.WorkingTol(RhinoDoc.ActiveDoc);
-            var naBrep = neutralAxisBrep;
             int faceCount = naBrep.Faces.Count;
 
             // --- 1. Fit a plane to each face ---
@@ -201,17 +200,17 @@ namespace IxreVia.Pillbug
                     double chosenAngle = angle;
 
                     // Orientation check: compare face centroids
-                    var nfSide = AreaMassProperties.Compute(naBrep.Faces[cur].DuplicateFace(false));
-                    var nfailOther = AreaMassProperties.Compute(naBrep.Faces[nfIdx].DuplicateFace(false));
-                    var c1m = new Point3d(nfSide.Centroid);
+                    var curProps = AreaMassProperties.Compute(naBrep.Faces[cur].DuplicateFace(false));
+                    var nfProps = AreaMassProperties.Compute(naBrep.Faces[nfIdx].DuplicateFace(false));
+                    var c1m = new Point3d(curProps.Centroid);
                     c1m.Transform(curXf);
-                    var c2m = new Point3d(nfailOther.Centroid);
+                    var c2m = new Point3d(nfProps.Centroid);
                     c2m.Transform(nextXf);
 
-                    double below = Vector3d.CrossProduct(axisDir, new Vector3d(c1m - p1f)) * seedNormal;
-                    double after = Vector3d.CrossProduct(axisDir, new Vector3d(c2m - p1f)) * seedNormal;
+                    double curSide = Vector3d.CrossProduct(axisDir, new Vector3d(c1m - p1f)) * seedNormal;
+                    double nfSide = Vector3d.CrossProduct(axisDir, new Vector3d(c2m - p1f)) * seedNormal;
 
-                    if (below * after > 0)
+                    if (curSide * nfSide > 0)
                     {
                         nextXf = Transform.Multiply(
                             Transform.Rotation(angle + Math.PI, axisDir, p1f), curXf);
@@ -229,7 +228,7 @@ namespace IxreVia.Pillbug
                     nasEb.BendDed = ded;
 
                     // BFS gap-shift: use post-rotation face centroids
-                    var pivot = new Point3d(nfailOther.Centroid);
+                    var pivot = new Point3d(nfProps.Centroid);
                     pivot.Transform(nextXf);
                     var gapVec = new Vector3d(c1m - pivot);
                     double gapAlongAxis = gapVec * axisDir;
@@ -252,7 +251,7 @@ namespace IxreVia.Pillbug
                         $"cumulative=({accumulatedShift[nfIdx].X:F4},{accumulatedShift[nfIdx].Y:F4},{accumulatedShift[nfIdx].Z:F4})");
 
                     // FoldZ: bend axis depth along seed normal
-                    var foldCenter = new Point3d(nfailOther.Centroid);
+                    var foldCenter = new Point3d(nfProps.Centroid);
                     foldCenter.Transform(curXf);
                     double depth = new Vector3d(foldCenter - p1f) * seedNormal;
                     nasEb.FoldZ = depth;
@@ -335,14 +334,14 @@ namespace IxreVia.Pillbug
                 // Project all faces to seed plane
                 var projectedFaces = new List<Brep>();
                 var projectedFaceIndices = new List<int>();
-                var seedToWorld = Transform.PlanarProjection(facePlanes[seedIdx]);
+                var toSeedPlane = Transform.PlanarProjection(facePlanes[seedIdx]);
 
                 for (int fi = 0; fi < faceCount; fi++)
                 {
                     if (!neighborTransforms.ContainsKey(fi)) continue;
                     var projBrep = naBrep.Faces[fi].DuplicateFace(false);
                     projBrep.Transform(neighborTransforms[fi]);
-                    projBrep.Transform(seedToWorld);
+                    projBrep.Transform(toSeedPlane);
                     projectedFaces.Add(projBrep);
                     projectedFaceIndices.Add(fi);
                 }
@@ -381,13 +380,13 @@ namespace IxreVia.Pillbug
                     {
                         var joinedBrep = merged[0];
                         // Try progressively larger tolerances to merge coplanar faces
-                        bool merged_ok = false;
+                        bool mergedOk = false;
                         foreach (double mtol in new[] { tol, tol * 10, tol * 100 })
                         {
                             if (joinedBrep.MergeCoplanarFaces(mtol))
-                            { merged_ok = true; break; }
+                            { mergedOk = true; break; }
                         }
-                        if (merged_ok)
+                        if (mergedOk)
                         {
                             // Extract inner loops from merged faces
                             var allLoops = new List<Curve>();
@@ -585,8 +584,8 @@ namespace IxreVia.Pillbug
             Curve mergedBoundary = null;
             if (allOuterCurves.Count > 0)
             {
-                int seedIdx_f = allOuterCurves.ContainsKey(seedIdx) ? seedIdx : allOuterCurves.Keys.First();
-                mergedBoundary = allOuterCurves[seedIdx_f];
+                int unionSeed = allOuterCurves.ContainsKey(seedIdx) ? seedIdx : allOuterCurves.Keys.First();
+                mergedBoundary = allOuterCurves[unionSeed];
                 int merged = 1;
                 foreach (var fi in bfsVisitOrder.Skip(1))
                 {
@@ -681,7 +680,7 @@ namespace IxreVia.Pillbug
 
             // --- 8. Extract bend lines trimmed to the flat pattern ---
 
-            var trimmedInk = new List<Curve>();
+            var flatBendCurves = new List<Curve>();
 
             foreach (var nb in allNasBends)
             {
@@ -695,8 +694,8 @@ namespace IxreVia.Pillbug
                 var extP2 = p2 + (dirAxis * 1000.0);
 
                 var bfCurve = new LineCurve(extP1, extP2);
-                var seedToWorld = Transform.PlanarProjection(facePlanes[seedIdx]);
-                bfCurve.Transform(seedToWorld);
+                var toSeedPlane = Transform.PlanarProjection(facePlanes[seedIdx]);
+                bfCurve.Transform(toSeedPlane);
 
                 Curve[] trimOut;
                 Point3d[] iPts;
@@ -710,14 +709,14 @@ namespace IxreVia.Pillbug
                             CurveSimplifyOptions.All, tol, tol * 10);
                         var lineCrv = simp ?? c;
                         nb.FlatCurves.Add(lineCrv);
-                        trimmedInk.Add(lineCrv);
+                        flatBendCurves.Add(lineCrv);
                     }
                 }
                 else
                 {
                     var fallback = new LineCurve(p1, p2);
                     nb.FlatCurves.Add(fallback);
-                    trimmedInk.Add(fallback);
+                    flatBendCurves.Add(fallback);
                 }
             }
 
@@ -794,7 +793,7 @@ namespace IxreVia.Pillbug
                 unrolled,
                 allBoundaryCurves,
                 allHoleCurves,
-                trimmedInk,
+                flatBendCurves,
                 xformedInk,
                 seedNormal,
                allNasBends,
