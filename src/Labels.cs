@@ -10,7 +10,7 @@ namespace IxreVia.Pillbug;
 /// placement checks against the outline, and the place-with-fallback decision.</summary>
 public static class Labels
 {
-    /// <summary>Label text height (mm) — a FIXED size, independent of bend length.</summary>
+    /// <summary>Label text height (1 in) — a FIXED size, independent of bend length.</summary>
     public static double BendLabelHeight => 1.0 * Units.Inch;
     /// <summary>Clear air between a label and the bend line.</summary>
     public static double BendLabelGap => 0.125 * Units.Inch;
@@ -125,7 +125,7 @@ public static class Labels
         return StencilGlyphs.MeasureTextWidth(text, textHeight);
     }
 
-    /// <summary>Builds and fit-checks one candidate position. Port of Python's _try_label:
+    /// <summary>Builds and fit-checks one candidate position:
     /// (curves, bbox) if it fits on material and overlaps nothing already placed, else
     /// (null, null) so the caller can fall back to a shorter/smaller variant.</summary>
     public static (List<Curve>? Curves, BoundingBox? Bbox) TryPlaceLabel(string text, double textHeight, Point3d origin, Vector3d bendDir, Vector3d pn, Curve outsideCrv, IReadOnlyList<Curve> insideCrvs, Plane flatPlane, IReadOnlyList<BoundingBox> placedBboxes, double tol)
@@ -157,7 +157,7 @@ public static class Labels
         return (curves, bb);
     }
 
-    /// <summary>Places the bend-length label, first fit wins:
+    /// <summary>Places the bend label, first fit wins:
     /// run-on (dashInnerPts given: midpoint of those endpoints, then shifted past each
     /// endpoint toward the bend center) -> both sides at full 1 in, both sides shrunk ->
     /// '?' suspect label at the bend center.</summary>

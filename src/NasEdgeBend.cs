@@ -6,17 +6,17 @@ namespace IxreVia.Pillbug;
 /// <summary>
 /// NAS edge paired with the rotation axis its two sides meet at.
 /// </summary>
-/// <param name="EdgeCrv">NAS edge curve (closed loop or open polyline endpoint pair).</param>
-/// <param name="AllEdges">Every NAS edge from CollectNasEdges (used to rebuild CommonEdges at projection time).</param>
-/// <param name="Axis">World-space rotation line (loop centroid -> dominant tangent).</param>
-/// <param name="Angle">Bend angle in degrees (in the NAS-builder convention; Unroll maps to flat-brep dihedral by flipping sign).</param>
-/// <param name="FlatP1">Flat-brep endpoint of the fold axis near <paramref name="EdgeCrv"/> after unroll.</param>
+/// <param name="EdgeCrv">The longest NAS edge shared by faces Fa and Fb.</param>
+/// <param name="AllEdges">Every NAS edge shared by faces Fa and Fb.</param>
+/// <param name="Axis">World-space rotation line (start to end of EdgeCrv).</param>
+/// <param name="Angle">Bend angle in degrees, 0-180 (180 less the angle between the face normals); UnfoldTo2d resets it from ChosenAngle.</param>
+/// <param name="FlatP1">Flat-pattern endpoint of the fold axis after unroll.</param>
 /// <param name="FlatP2">Other endpoint of the fold axis.</param>
-/// <param name="FoldZ">cross(P2-P1,other_v) . face_n -- magnitude = |sin(physical_dihedral)|.</param>
-/// <param name="ChosenAngle">Dihedral angle in the flat brep (BFS Step 2 for branch members, dot-product for tree-built bends).</param>
+/// <param name="FoldZ">Height of the rotated face's centroid, before its rotation, over the axis along the seed normal; its sign gives UP or DN.</param>
+/// <param name="ChosenAngle">Rotation in radians that laid the rotated face flat in the BFS.</param>
 /// <param name="DashInnerPts">
-/// Inner antiparallel strand polyline of the dash pair (high-signal bend lines from Unroll Step 5). Mid-pt clip
-/// then trims perpendicular edges at the inner strand when producing FlatCurves. Empty/null for non-dashed bends.
+/// Inner ends of the bend line's two dashes (the ends of the line when it is drawn whole), set by
+/// BendLines.ProcessBendLines; the bend label is placed between them. Empty/null for bends that were not processed.
 /// </param>
 public sealed class NasEdgeBend
 {

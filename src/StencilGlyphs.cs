@@ -13,7 +13,7 @@ namespace IxreVia.Pillbug;
 ///   - All strokes are straight lines (horizontal, vertical, diagonal)
 ///   - No curves — rectangular, angular letterforms
 ///   - Fixed proportions: cap height 20 units
-///   - Letters sized to achieve target text height in mm
+///   - Letters sized to achieve target text height in document units
 /// </summary>
 public static class StencilGlyphs
 {
