@@ -92,7 +92,7 @@ namespace IxreVia.Pillbug
         /// <summary>
         /// given a batch of raw ray hits, pick the smallest one inside the sensible band -- distances
         /// above SensibleMax mean something wild was picked up, distances below SensibleMin are for
-        /// glancing-kiss bugs. nil if nothing is in band (caller should fall through to the next strategy)
+        /// glancing-kiss bugs. null if nothing is in band (caller should fall through to the next strategy)
         /// </summary>
         private static double? BestThicknessFromHits(IEnumerable<double> hits)
         {
@@ -104,7 +104,7 @@ namespace IxreVia.Pillbug
         /// <summary>
         /// measures the wall thickness of a face by shooting a ray along its normal in both directions
         /// across multiple samples. returns the shortest sensible distance it finds, in document units,
-        /// or nil if none of the strategies produced a hit inside the sensible band
+        /// or null if none of the strategies produced a hit inside the sensible band
         /// </summary>
         public static double? DetectThickness(Brep brep, int faceIndex)
         {
