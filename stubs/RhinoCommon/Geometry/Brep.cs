@@ -159,7 +159,7 @@ namespace Rhino.Geometry {
                         int a = ids[i], b = ids[(i + 1) % ids.Count];
                         long key = ((long)Math.Min(a, b) << 32) | (uint)Math.Max(a, b);
                         if (!map.TryGetValue(key, out var e)) {
-                            map[key] = e = new BrepEdge(verts[a], verts[b]) { Brep = this, EdgeIndex = edges.Count, start = a };
+                            map[key] = e = new BrepEdge(verts[a], verts[b]) { EdgeIndex = edges.Count, start = a };
                             edges.Add(e);
                         }
                         var t = new BrepTrim { Loop = loop, Edge = e, reversed = e.start != a };
@@ -317,7 +317,6 @@ namespace Rhino.Geometry {
         internal readonly List<BrepTrim> trims = new List<BrepTrim>();
         internal int start;
         internal BrepEdge(Point3d from, Point3d to) : base(new[] { from, to }) { }
-        internal Brep Brep;
         internal int EdgeIndex;
         public int[] AdjacentFaces() => trims.Select(t => t.Loop.Face.FaceIndex).Distinct().ToArray();
     }

@@ -57,7 +57,7 @@ namespace Rhino.Geometry.Intersect {
                         segs.Add((a, b));
                 }
             }
-            intersectionCurves = Curve.JoinCurves(segs.Select(s => (Curve)new LineCurve(s.a, s.b)), tolerance);
+            intersectionCurves = Curve.JoinCurves(segs.Select(s => new LineCurve(s.a, s.b)), tolerance);
             intersectionPoints = new Point3d[0];
             return true;
         }

@@ -67,7 +67,7 @@ namespace Rhino.Geometry {
             }
             if (all.faces.Count == 0) return null;
             all.Rebuild();
-            var init = all.faces.Select((f, i) => all.faces.FindIndex(g => g.tag == f.tag)).ToArray();
+            var init = all.faces.Select(f => all.faces.FindIndex(g => g.tag == f.tag)).ToArray();
             var comp = all.ComponentIds(out int count, init);
             var result = new Brep[count];
             for (int c = 0; c < count; c++) {

@@ -94,12 +94,6 @@ namespace Rhino.Geometry {
         internal static PathsD Union(PathsD a, PathsD b = null, FillRule rule = FillRule.NonZero) =>
             Clipper.Union(a, b ?? new PathsD(), rule, Precision);
 
-        // Intersection of a with b.
-        internal static PathsD Intersect(PathsD a, PathsD b, FillRule rule = FillRule.NonZero) => Clipper.Intersect(a, b, rule, Precision);
-
-        // a minus b.
-        internal static PathsD Difference(PathsD a, PathsD b, FillRule rule = FillRule.NonZero) => Clipper.Difference(a, b, rule, Precision);
-
         // Closed-polygon offset with sharp (mitred) corners: positive delta grows outer loops and shrinks holes.
         internal static PathsD Offset(PathsD paths, double delta, double miterLimit = 10) =>
             Clipper.InflatePaths(paths, delta, JoinType.Miter, EndType.Polygon, miterLimit, Precision);
@@ -134,9 +128,6 @@ namespace Rhino.Geometry {
             for (int i = 0; i < tree.Count; i++) Collect(tree[i]);
             return result;
         }
-
-        // Regions of the given loops nested by even-odd (a loop inside another is a hole, inside that an island ...).
-        internal static List<(PathD Outer, List<PathD> Holes)> Nest(PathsD loops) => Regions(ClipType.Union, loops, null, FillRule.EvenOdd);
 
         static PathD Orient(PathD p, bool ccw) => (Clipper.Area(p) > 0) == ccw ? p : Clipper.ReversePath(p);
     }

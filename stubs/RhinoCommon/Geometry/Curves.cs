@@ -20,7 +20,7 @@ namespace Rhino.Geometry {
         internal List<Point3d> Points;
         internal Curve(IEnumerable<Point3d> points) { Points = new List<Point3d>(points); }
 
-        public virtual Curve DuplicateCurve() => Points.Count == 2 ? new LineCurve(Points[0], Points[1]) : (Curve)new PolylineCurve(Points);
+        public virtual Curve DuplicateCurve() => Points.Count == 2 ? new LineCurve(Points[0], Points[1]) : new PolylineCurve(Points);
         public override bool Transform(Transform xform) {
             for (int i = 0; i < Points.Count; i++) Points[i] = xform * Points[i];
             return true;
@@ -92,7 +92,7 @@ namespace Rhino.Geometry {
             pts.Add(PointAt(t1));
             return pts;
         }
-        static Curve Make(List<Point3d> pts) => pts.Count == 2 ? new LineCurve(pts[0], pts[1]) : (Curve)new PolylineCurve(pts);
+        static Curve Make(List<Point3d> pts) => pts.Count == 2 ? new LineCurve(pts[0], pts[1]) : new PolylineCurve(pts);
 
         // Pieces between the parameters; on a closed curve the piece across the seam is one.
         public Curve[] Split(IEnumerable<double> t) {
@@ -213,7 +213,7 @@ namespace Rhino.Geometry {
             if (list.Count == 0 || list.Any(c => !c.IsClosed)) return null;
             if (!Clipping.FitPlane(list[0].Points, out var plane)) return null;
             if (Clipping.MaxDeviation(list.SelectMany(c => c.Points), plane) > Math.Max(tolerance, 1e-6) * 10) return null;
-            var paths = Clipping.ToPaths(list.Select(c => (IList<Point3d>)c.Points), plane);
+            var paths = Clipping.ToPaths(list.Select(c => c.Points), plane);
             var res = Clipping.UnionClosingGaps(paths, tolerance);
             var loops = Clipping.ToLoops(res, plane);
             return loops.Count == 0 ? null : loops.Select(l => (Curve)new PolylineCurve(l)).ToArray();

@@ -59,9 +59,8 @@ namespace Rhino.Input.Custom {
     }
 
     public partial class CommandLineOption {
-        internal CommandLineOption(string englishName, int index) { EnglishName = englishName; Index = index; }
+        internal CommandLineOption(string englishName) { EnglishName = englishName; }
         public string EnglishName { get; }
-        int Index { get; }
     }
 
     /// <summary>Asks for one of a set of options ("Debug output &lt;off&gt; ( off clipboard file ):"). A unique beginning
@@ -78,7 +77,7 @@ namespace Rhino.Input.Custom {
 
         /// <summary>Adds an option and returns its index (from 1, as Rhino numbers them).</summary>
         public int AddOption(string englishName) {
-            options.Add(new CommandLineOption(englishName, options.Count + 1));
+            options.Add(new CommandLineOption(englishName));
             return options.Count;
         }
 
@@ -198,7 +197,7 @@ namespace Rhino.Display {
 
 namespace Rhino.UI {
     /// <summary>Prints the title with the proposed name and reads a file name: blank keeps FileName, a name without
-    /// extension gets DefaultExt; true unless the input has ended (Cancel).</summary>
+    /// extension gets DefaultExt; true unless the input has ended (Cancel) or no file name is given.</summary>
     public partial class SaveFileDialog {
         public string Title { get; set; }
         public string DefaultExt { get; set; }

@@ -22,7 +22,7 @@ namespace Rhino.Geometry.Intersect {
     }
 
     public static partial class Intersection {
-        // The line where the planes meet (unit direction, through the point nearest both origins' line); false when parallel.
+        // The line where the planes meet (unit direction, through the point nearest the midpoint of the two origins); false when parallel.
         public static bool PlanePlane(Plane planeA, Plane planeB, out Line intersectionLine) {
             intersectionLine = default;
             Vector3d na = planeA.Normal, nb = planeB.Normal, dir = Vector3d.CrossProduct(na, nb);
