@@ -1,7 +1,6 @@
 using System.Linq;
 using IxreVia.Pillbug;
 using Rhino;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
 using static Pillbug.Tests.Session;

@@ -211,7 +211,7 @@ public class UnfoldJobTests
         Assert.Contains("=== unfold-to-2d ===", clip);
 
         Open(Part("bracket"));
-        string printed = Unfold("Bracket 4\n\noff\ninplace\n");
+        string printed = Unfold(Accept);
         Assert.DoesNotContain("debug log", printed);
         Assert.Equal("off", Sticky.DebugMode);
     }
